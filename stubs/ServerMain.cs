@@ -87,13 +87,13 @@ public class ServerMain : ICoreServerAPI
 
     public T LoadModConfig<T>(string filename)
     {
-        string path = Path.Combine(_dataDir, "ModConfig", filename);
+        string path = ConfigPath(filename);
         return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : default;
     }
 
     public void StoreModConfig<T>(T config, string filename)
     {
-        string path = Path.Combine(_dataDir, "ModConfig", filename);
+        string path = ConfigPath(filename);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, JsonConvert.SerializeObject(config, Formatting.Indented));
     }
@@ -169,6 +169,8 @@ public class ServerMain : ICoreServerAPI
             }
         }
     }
+
+    private string ConfigPath(string filename) => Path.Combine(_dataDir, "ModConfig", filename);
 
     private ConnectedClient Player(string name) =>
         Clients.Values.FirstOrDefault(client => client.PlayerName == name)
