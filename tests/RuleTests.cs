@@ -75,9 +75,9 @@ public class RuleTests
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "sub")).FullName, "b.txt"), "beta");
         }
 
-        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData("alpha"u8)), Md5Util.ComputeHash(Path.Combine(one, "a.txt")));
-        Assert.Equal(Md5Util.ComputeHash(one), Md5Util.ComputeHash(two));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData("alpha"u8)), Sha256Util.ComputeHash(Path.Combine(one, "a.txt")));
+        Assert.Equal(Sha256Util.ComputeHash(one), Sha256Util.ComputeHash(two));
         File.WriteAllText(Path.Combine(two, "sub", "b.txt"), "betb");
-        Assert.NotEqual(Md5Util.ComputeHash(one), Md5Util.ComputeHash(two));
+        Assert.NotEqual(Sha256Util.ComputeHash(one), Sha256Util.ComputeHash(two));
     }
 }

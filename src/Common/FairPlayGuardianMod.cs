@@ -27,8 +27,8 @@ public class FairPlayGuardianMod
     {
         ModId = modId;
         Version = version;
-        // Despite the class name the hash is SHA-256 hex; a folder source hashes all its files.
-        Hash = Md5Util.ComputeHash(filePath);
+        // The hash is SHA-256 hex; a folder source hashes all its files.
+        Hash = Sha256Util.ComputeHash(filePath);
     }
 
     private bool Equals(FairPlayGuardianMod other)

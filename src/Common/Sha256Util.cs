@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 
 namespace FairPlayGuardian.Common;
 
-public static class Md5Util
+public static class Sha256Util
 {
     // Computes the hash for a file
     public static string ComputeHash(string path)
@@ -22,9 +22,9 @@ public static class Md5Util
     // Compute hash for a single file
     public static string ComputeFileHash(string filePath)
     {
-        using var md5 = SHA256.Create();
+        using var sha256 = SHA256.Create();
         using var stream = File.OpenRead(filePath);
-        byte[] hashBytes = md5.ComputeHash(stream);
+        byte[] hashBytes = sha256.ComputeHash(stream);
     
         // Lowercase hex with no separators, e.g. 64 characters for a 32-byte digest.
         return BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
@@ -34,7 +34,7 @@ public static class Md5Util
     // https://stackoverflow.com/q/3195086    
     public static string ComputeFolderHash(string folderPath)
     {
-        using var md5 = SHA256.Create();
+        using var sha256 = SHA256.Create();
         
         // Sorting case-insensitively gives the same order on every platform, so equal folders give
         // equal hashes.
@@ -47,15 +47,15 @@ public static class Md5Util
             using var stream = File.OpenRead(filePath);
             // ComputeHash resets the outer hasher, so each file's digest is fed into it before the
             // next file is read.
-            byte[] fileHash = md5.ComputeHash(stream);
+            byte[] fileHash = sha256.ComputeHash(stream);
             // The per-file digest feeds the running folder hash; file names are not included, only
             // contents and order.
-            md5.TransformBlock(fileHash, 0, fileHash.Length, fileHash, 0);
+            sha256.TransformBlock(fileHash, 0, fileHash.Length, fileHash, 0);
         }
         
         // Finalizes the running hash so Hash is filled; an empty folder still yields a digest.
-        md5.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
+        sha256.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
 
-        return BitConverter.ToString(md5.Hash).Replace("-", "").ToLower();
+        return BitConverter.ToString(sha256.Hash).Replace("-", "").ToLower();
     }
 }
