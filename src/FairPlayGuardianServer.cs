@@ -79,7 +79,6 @@ public class FairPlayGuardianServer : ModSystem
         // Only mods that clients must also have are compared; server-only mods are excluded.
         ServerMods = _sapi.ModLoader.Mods
             .Where(m => m.Info.Side == EnumAppSide.Universal && m.Info.RequiredOnClient)
-            .ToList()
             .Select(mod => new FairPlayGuardianMod(mod.Info.ModID, mod.Info.Version, mod.SourcePath))
             .ToList();
         
@@ -282,7 +281,7 @@ public class FairPlayGuardianServer : ModSystem
 
         // Config.Allow entries override server mods with the same id, so admins can relax or
         // tighten a server mod's version or hash.
-        Dictionary<string, FairPlayGuardianMod> allAllowed = serverMods.ToDictionary(mod => mod.ModId, mod => mod);
+        Dictionary<string, FairPlayGuardianMod> allAllowed = serverMods.ToDictionary(mod => mod.ModId);
         foreach (var mod in config.Allow)
         {
             allAllowed[mod.ModId] = mod;
