@@ -354,17 +354,17 @@ public class FairPlayGuardianServer : ModSystem
             Mod.Logger.Audit(
                 $"Player: '{fromplayer.PlayerName}' <{fromplayer.PlayerUID}> kicked for not using correct/allowed mods");
 
-            string reasonSpecialMods =
+            string reasonMismatchedMods =
                 "\nusing mismatched Mods: " + string.Join(", ", report.MismatchedMods.Select(m => m.ToShortString()));
             if (Config.DisableMismatchCheck)
             {
                 // Mismatches are left out of the kick reason when their check is disabled.
-                reasonSpecialMods = "";
+                reasonMismatchedMods = "";
             }
 
             string reasonBlockedMods = string.Join(", ", report.Mods.Select(m => m.ToShortString()));
 
-            DisconnectPlayer(fromplayer, "Error using blocked mods: " + reasonBlockedMods + reasonSpecialMods);
+            DisconnectPlayer(fromplayer, "Error using blocked mods: " + reasonBlockedMods + reasonMismatchedMods);
         }
 	}
 
